@@ -91,7 +91,7 @@ namespace MOCommunicator
             }
             // The call below may leave error non-empty even when it returns a service, so both
             // conditions are treated as failure and the cache is cleared.
-            _service = m_objTokenHandler.GetExchangeService(ref error);
+            _service = m_objTokenHandler.GetExchangeService(out error);
             if (_service == null || !string.IsNullOrEmpty(error))
             {
                 error = "Failed to get ExchangeService: " + error;

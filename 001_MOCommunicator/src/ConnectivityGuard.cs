@@ -84,7 +84,7 @@ namespace MOCommunicator
 
             try
             {
-                var response = _httpClient.GetAsync("https://clients3.google.com/generate_204").GetAwaiter().GetResult();
+                var response = _httpClient.GetAsync(ServiceUrls.Probe).GetAwaiter().GetResult();
                 // Only a 204 counts as online; a captive portal or proxy answering 200 or a
                 // redirect is treated as offline.
                 return response.StatusCode == HttpStatusCode.NoContent;

@@ -23,7 +23,7 @@ namespace MOCommunicator
         /// Reads and uploads go to the beta endpoint, while folder listing and
         /// GetContactItemsListInResponse use v1.0; keep these in mind if contact shapes differ.
         /// </summary>
-        private const string BaseUrl = "https://graph.microsoft.com/beta";
+        private static string BaseUrl => ServiceUrls.Graph + "/beta";
         private ExecutionController m_ctrl;
         private LogGenerator m_objLogger = null;
         private CExecutionHandlerForBackend m_CExeHandler = null;
@@ -53,12 +53,12 @@ namespace MOCommunicator
                 {
                     // Root listing asks for 50 per page and child listing for 999; NextLink paging
                     // below collects every page either way.
-                    url = $"{"https://graph.microsoft.com/v1.0"}/users/{userId}/contactFolders?$top=50";
+                    url = $"{ServiceUrls.Graph}/v1.0/users/{userId}/contactFolders?$top=50";
                     m_objLogger?.WriteLog("[INFO] Fetching root contact folders.");
                 }
                 else
                 {
-                    url = $"{"https://graph.microsoft.com/v1.0"}/users/{userId}/contactFolders/{folderId}/childFolders?$top=999";
+                    url = $"{ServiceUrls.Graph}/v1.0/users/{userId}/contactFolders/{folderId}/childFolders?$top=999";
                     m_objLogger?.WriteLog($"[INFO] Fetching child folders for folderId={folderId}");
                 }
 
@@ -273,12 +273,12 @@ namespace MOCommunicator
                 string url;
                 if (string.IsNullOrEmpty(folderId))
                 {
-                    url = $"{"https://graph.microsoft.com/v1.0"}/users/{userId}/contacts?{fields}";
+                    url = $"{ServiceUrls.Graph}/v1.0/users/{userId}/contacts?{fields}";
                     m_objLogger?.WriteLog("[INFO] Fetching contacts from root folder.");
                 }
                 else
                 {
-                    url = $"{"https://graph.microsoft.com/v1.0"}/users/{userId}/contactFolders/{folderId}/contacts?{fields}";
+                    url = $"{ServiceUrls.Graph}/v1.0/users/{userId}/contactFolders/{folderId}/contacts?{fields}";
                     m_objLogger?.WriteLog("[INFO] Fetching contacts from folderId=" + folderId);
                 }
 

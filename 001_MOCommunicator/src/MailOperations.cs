@@ -457,7 +457,7 @@ namespace MOCommunicator
         {
             try
             {
-                string url = "https://graph.microsoft.com/v1.0/users/" + UserId + "/mailFolders/" + ParentFolderId + "/messages";
+                string url = ServiceUrls.Graph + "/v1.0/users/" + UserId + "/mailFolders/" + ParentFolderId + "/messages";
 
                 var client = new RestClient(url);
                 string lamdaError = string.Empty;
@@ -595,7 +595,7 @@ namespace MOCommunicator
                 // nulled above.
                 string jsonObj = JsonConvert.SerializeObject(graphMessage,Formatting.Indented,new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore,StringEscapeHandling = StringEscapeHandling.Default });
                 m_objLogger?.WriteLog(string.Format("[DEBUG] GraphMessage serialised. userId={0}, PayloadSize={1} chars", UserId, jsonObj.Length), "CreateMail");
-                string url = "https://graph.microsoft.com/v1.0/users/" + UserId + "/mailFolders/" + ParentFolderId + "/messages";
+                string url = ServiceUrls.Graph + "/v1.0/users/" + UserId + "/mailFolders/" + ParentFolderId + "/messages";
 
                 // 4 minute client timeout for large payloads.
                 var client = new RestClient(new RestClientOptions(url) { Timeout = TimeSpan.FromMinutes(4) });
@@ -706,7 +706,7 @@ namespace MOCommunicator
             try
             {
                 m_objLogger?.WriteLog("[INFO] GetMimeContent started. userId=" + UserId + ", messageId=" + MessageId, "GetMimeContent");
-                string endpoint = "https://graph.microsoft.com/v1.0/users/" + UserId + "/messages/" + MessageId + "/$value";
+                string endpoint = ServiceUrls.Graph + "/v1.0/users/" + UserId + "/messages/" + MessageId + "/$value";
                 var clientHttpUri = new RestClient(endpoint);
                 string lamdaError = string.Empty;
                 RestResponse objResponse = RetryHelper.ExecuteWithRetry(() =>
@@ -830,13 +830,13 @@ namespace MOCommunicator
                             // request.
                             continue;
                         }
-                        var client = new RestClient("https://graph.microsoft.com");
+                        var client = new RestClient(ServiceUrls.Graph);
                         var request = new RestSharp.RestRequest(rooturl, Method.Post);
                         request.AddHeader("Authorization", $"Bearer {token}");
                         request.AddHeader("Content-Type", "application/json");
                         request.AddJsonBody(body);
 
-                        m_objLogger?.WriteLog("[DEBUG] Sending request to: https://graph.microsoft.com" + rooturl + ", Name=" + Name, "CreateFolder");
+                        m_objLogger?.WriteLog("[DEBUG] Sending request to: " + ServiceUrls.Graph + rooturl + ", Name=" + Name, "CreateFolder");
 
                         var response = client.Execute(request);
 
@@ -915,8 +915,8 @@ namespace MOCommunicator
                 // children of that folder.
                 string url =
                     string.IsNullOrEmpty(folderId)
-                        ? $"https://graph.microsoft.com/v1.0/users/{userId}/mailFolders?$top=50"
-                        : $"https://graph.microsoft.com/v1.0/users/{userId}/mailFolders/{folderId}/childFolders?$top=50";
+                        ? $"{ServiceUrls.Graph}/v1.0/users/{userId}/mailFolders?$top=50"
+                        : $"{ServiceUrls.Graph}/v1.0/users/{userId}/mailFolders/{folderId}/childFolders?$top=50";
 
                 m_objLogger?.WriteLog(
                     string.IsNullOrEmpty(folderId)
@@ -1036,7 +1036,7 @@ namespace MOCommunicator
 
             try
             {
-                string nextUrl = "https://graph.microsoft.com/v1.0/users/" + UserId + "/mailFolders/" + FolderId +
+                string nextUrl = ServiceUrls.Graph + "/v1.0/users/" + UserId + "/mailFolders/" + FolderId +
                                  "/messages?$select=id,createdDateTime";
 
                 // Track paging progress
@@ -1052,7 +1052,7 @@ namespace MOCommunicator
                     // The client is rooted at the v1.0 base, so the absolute next link has that
                     // prefix stripped inside the request. The first URL goes through the same
                     // path.
-                    var client = new RestClient("https://graph.microsoft.com/v1.0");
+                    var client = new RestClient(ServiceUrls.Graph + "/v1.0");
                     string lamdaError = string.Empty;
                     RestResponse response = RetryHelper.ExecuteWithRetry(() =>
                     {
@@ -1062,7 +1062,7 @@ namespace MOCommunicator
                             m_objLogger?.WriteLog("[ERROR] Token generation failed. userId=" + UserId + ", Error=" + lamdaError, "GetMessages");
                             return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lamdaError };
                         }
-                        var request = new RestRequest(nextUrl.Replace("https://graph.microsoft.com/v1.0", ""), Method.Get);
+                        var request = new RestRequest(nextUrl.Replace(ServiceUrls.Graph + "/v1.0", ""), Method.Get);
                         request.AddHeader("Authorization", $"Bearer {token}");
                         request.AddHeader("Accept", "application/json");
                         m_objLogger?.WriteLog("[INFO] Sending request to Graph API for messages.", "GetMessages");
@@ -1208,7 +1208,7 @@ namespace MOCommunicator
                             m_objLogger?.WriteLog("[ERROR] Token generation failed. userId=" + userId + ", Error=" + lamdaError, "GetMailItemList");
                             return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lamdaError };
                         }
-                        var client = new RestClient("https://graph.microsoft.com/v1.0");
+                        var client = new RestClient(ServiceUrls.Graph + "/v1.0");
                         var request = new RestRequest(nextUrl, Method.Get);
                         request.AddHeader("Authorization", $"Bearer {token}");
                         request.AddHeader("Accept", "application/json");
@@ -1286,7 +1286,7 @@ namespace MOCommunicator
                             "GetMailItemList");
                         // The next link is absolute, so the base prefix is stripped to keep it
                         // relative to the client base used on the next request.
-                        nextUrl = nextUrl.Replace("https://graph.microsoft.com/v1.0", "");
+                        nextUrl = nextUrl.Replace(ServiceUrls.Graph + "/v1.0", "");
                     }
                     else
                     {

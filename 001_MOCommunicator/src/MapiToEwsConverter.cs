@@ -252,8 +252,8 @@ namespace MOCommunicator
 
                             return new Microsoft.Exchange.WebServices.Data.Recurrence.MonthlyPattern(
                                 start,
-                                (int)monthly.Day,
-                                (int)monthly.Period
+                                (int)monthly.Period,
+                                (int)monthly.Day
                             );
                         }
                     },
@@ -264,8 +264,8 @@ namespace MOCommunicator
 
                             return new Microsoft.Exchange.WebServices.Data.Recurrence.MonthlyPattern(
                                 start,
-                                (int)monthly.Day,
-                                (int)monthly.Period
+                                (int)monthly.Period,
+                                (int)monthly.Day
                             );
                         }
                     },
@@ -632,8 +632,8 @@ namespace MOCommunicator
 
                         return new Recurrence.MonthlyPattern(
                             start,
-                            (int)monthly.Day,
-                            (int)monthly.Period
+                            (int)monthly.Period,
+                            (int)monthly.Day
                         );
                     }
                 },
@@ -644,8 +644,8 @@ namespace MOCommunicator
 
                         return new Recurrence.MonthlyPattern(
                             start,
-                            (int)monthly.Day,
-                            (int)monthly.Period
+                            (int)monthly.Period,
+                            (int)monthly.Day
                         );
                     }
                 },

@@ -21,7 +21,7 @@ namespace MOCommunicator
             string DomainName = "";
             try
             {
-                var client = new RestClient("https://graph.microsoft.com");
+                var client = new RestClient(ServiceUrls.Graph);
 
                 var request = new RestRequest("/v1.0/domains", Method.Get);
                 request.AddHeader("Authorization", "Bearer " + Token);

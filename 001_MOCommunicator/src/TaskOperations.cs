@@ -39,7 +39,7 @@ namespace MOCommunicator
             return dt != DateTime.MinValue && dt != DateTime.MaxValue && dt > new DateTime(1970, 1, 1) && dt < new DateTime(4500, 1, 1);
         }
 
-        public List<MailFolder> GetFolders(out string error, string userId, string folderId)
+        public List<MailFolder> GetFolders(ref string error, string userId, string folderId)
         {
             try
             {
@@ -171,7 +171,7 @@ namespace MOCommunicator
                 bool ok = RetryHelper.ExecuteWithRetryEWS(() =>
                 {
                     newFolder.Save(parentId);
-                }, out error, m_objLogger, m_ctrl);
+                }, ref error, m_objLogger, m_ctrl);
                 // A save that fails because the folder already exists returns null with a warning,
                 // the same result as any other failure. Callers therefore cannot tell an existing
                 // folder apart from a real error by the return value, only by error.
@@ -271,7 +271,7 @@ namespace MOCommunicator
                     var results = RetryHelper.ExecuteWithRetryEWS(() =>
                     {
                         return _service.FindFolders(baseFolderId, view);
-                    }, out error, m_objLogger, m_ctrl);
+                    }, ref error, m_objLogger, m_ctrl);
 
                     // Process each folder in the result.
                     foreach (var folder in results.Folders)
@@ -354,7 +354,7 @@ namespace MOCommunicator
                     var results = RetryHelper.ExecuteWithRetryEWS(() =>
                     {
                         return _service.FindItems(targetFolderId, view);
-                    }, out error, m_objLogger, m_ctrl);
+                    }, ref error, m_objLogger, m_ctrl);
 
                     // A failed page discards all tasks collected so far and returns null instead
                     // of a partial list.
@@ -433,7 +433,7 @@ namespace MOCommunicator
                 task = RetryHelper.ExecuteWithRetryEWS(() =>
                 {
                     return Microsoft.Exchange.WebServices.Data.Task.Bind(_service, new ItemId(taskId), propertySet);
-                }, out error, m_objLogger, m_ctrl);
+                }, ref error, m_objLogger, m_ctrl);
             }
             catch (Exception ex)
             {
@@ -585,7 +585,7 @@ namespace MOCommunicator
                 bool ok = RetryHelper.ExecuteWithRetryEWS(() =>
                 {
                     newTask.Save(targetFolderIdResolved);
-                }, out error, m_objLogger, m_ctrl);
+                }, ref error, m_objLogger, m_ctrl);
                 if (!ok)
                 {
                     m_objLogger?.WriteLog($"[ERROR] CreateTaskInTarget: Save failed. user={targetUserSmtp}, Error={error}");
