@@ -1,0 +1,2 @@
+// RetryHelper names the execution controller as PstToO365.ExecutionController.
+global using PstToO365 = LocalOprations.PstToO365;
