@@ -1,0 +1,4 @@
+namespace CommonAPI.PstToO365
+{
+    public enum MigrationStatus { Completed, Failed, Stopped }
+}

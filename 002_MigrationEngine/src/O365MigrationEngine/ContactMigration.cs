@@ -1,0 +1,17 @@
+using CommonAPI;
+using LocalOprations.PstToO365;
+
+namespace O365MigrationEngine
+{
+    /// <summary>Contact folders and contacts into the mailbox through Graph.</summary>
+    public class ContactMigration : FolderMigration<Contact, IContactDestination>
+    {
+        public ContactMigration(ProgressCoordinator progress) : base(progress) { }
+
+        protected override bool Upload(IContactDestination dest, Contact item, string destFolderId, string userId, ref string error)
+        {
+            string id = dest.UploadContact(item, userId, destFolderId, ref error);
+            return !string.IsNullOrEmpty(id) && string.IsNullOrEmpty(error);
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace OutlookFileMigration
+{
+    public enum OutlookFileType { Unknown, Pst, Ost }
+}
