@@ -51,7 +51,7 @@ namespace CommonAPI
 
         // Personal
         public DateTimeOffset? birthday { get; set; }
-        public DateTimeOffset? anniversary { get; set; }
+        public string weddingAnniversary { get; set; }
         public string spouseName { get; set; }
         public List<string> children { get; set; }
         public string gender { get; set; }

@@ -35,7 +35,7 @@ namespace OFCommunicator
                 manager = Text(work?.ManagerName),
                 assistantName = Text(work?.Assistant),
                 birthday = Date(personal?.Birthday),
-                anniversary = Date(personal?.WeddingAnniversary),
+                weddingAnniversary = Date(personal?.WeddingAnniversary)?.ToString("yyyy-MM-dd"),
                 spouseName = Text(personal?.SpouseName),
                 children = List(personal?.Children),
                 personalNotes = Text(personal?.Notes) ?? Text(c.Body),
