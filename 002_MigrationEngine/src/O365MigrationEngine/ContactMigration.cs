@@ -9,9 +9,6 @@ namespace O365MigrationEngine
         public ContactMigration(ProgressCoordinator progress) : base(progress) { }
 
         protected override bool Upload(IContactDestination dest, Contact item, string destFolderId, string userId, ref string error)
-        {
-            string id = dest.UploadContact(item, userId, destFolderId, ref error);
-            return !string.IsNullOrEmpty(id) && string.IsNullOrEmpty(error);
-        }
+            => Created(dest.UploadContact(item, userId, destFolderId, ref error), error);
     }
 }

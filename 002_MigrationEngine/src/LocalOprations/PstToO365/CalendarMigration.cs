@@ -9,9 +9,6 @@ namespace LocalOprations.PstToO365
         public CalendarMigration(ProgressCoordinator progress) : base(progress) { }
 
         protected override bool Upload(ICalendarDestination dest, MapiCalendar item, string destFolderId, string userId, ref string error)
-        {
-            string id = dest.CreateAppointmentMapiInTarget(item, new FolderId(destFolderId), userId, ref error);
-            return !string.IsNullOrEmpty(id) && string.IsNullOrEmpty(error);
-        }
+            => Created(dest.CreateAppointmentMapiInTarget(item, new FolderId(destFolderId), userId, ref error), error);
     }
 }

@@ -27,6 +27,9 @@ namespace LocalOprations.PstToO365
         /// <summary>Uploads one item into the destination folder; false (error set) on failure.</summary>
         protected abstract bool Upload(TDest dest, TItem item, string destFolderId, string userId, ref string error);
 
+        /// <summary>An upload that answers with an id succeeded when the id is there and no error was set.</summary>
+        protected static bool Created(string id, string error) => !string.IsNullOrEmpty(id) && string.IsNullOrEmpty(error);
+
         /// <summary>Called once before the walk.</summary>
         protected virtual void Begin(TDest dest, UserMapping mapping) { }
 

@@ -9,9 +9,6 @@ namespace LocalOprations.PstToO365
         public TaskMigration(ProgressCoordinator progress) : base(progress) { }
 
         protected override bool Upload(ITaskDestination dest, MapiTask item, string destFolderId, string userId, ref string error)
-        {
-            string id = dest.CreateTaskMapiInTarget(item, new FolderId(destFolderId), userId, out error);
-            return !string.IsNullOrEmpty(id) && string.IsNullOrEmpty(error);
-        }
+            => Created(dest.CreateTaskMapiInTarget(item, new FolderId(destFolderId), userId, out error), error);
     }
 }
