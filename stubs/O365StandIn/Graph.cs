@@ -101,35 +101,33 @@ public static class Graph
                     { ["id"] = d, ["isDefault"] = d.Equals(s.Domain, StringComparison.OrdinalIgnoreCase), ["isVerified"] = true }))
             })));
 
-            // Mail folders: the top level is the root's children. Route matching ignores case (mailFolders/mailfolders).
-            g.MapGet("/users/{u}/mailFolders", (HttpContext c, string u) => Run(s, () =>
+            // Folders: the top level of mailFolders is the root's children, of contactFolders the children of the
+            // mailbox's Contacts folder. Route matching ignores case (mailFolders/mailfolders).
+            foreach (var (name, folderClass, top, json) in new (string, string, Func<Mailbox, Folder>, Func<Folder, JObject>)[]
             {
-                var mb = s.User(u);
-                return Page(c, mb.Children(mb.Root).Select(MailFolderJson));
-            }));
-            g.MapGet("/users/{u}/mailFolders/{id}/childFolders", (HttpContext c, string u, string id) => Run(s, () =>
+                ("mailFolders", "IPF.Note", mb => mb.Root, MailFolderJson),
+                ("contactFolders", "IPF.Contact", mb => ContactsFolder(s, mb, null), ContactFolderJson)
+            })
             {
-                var mb = s.User(u);
-                return Page(c, mb.Children(s.Folder(mb, id)).Select(MailFolderJson));
-            }));
-            g.MapPost("/users/{u}/mailFolders", async (HttpContext c, string u) =>
-            {
-                var raw = await Raw(c);
-                return Run(s, () =>
+                Folder Parent(HttpContext c, Mailbox mb) => c.GetRouteValue("id") is string id ? s.Folder(mb, id) : top(mb);
+                foreach (var route in new[] { $"/users/{{u}}/{name}", $"/users/{{u}}/{name}/{{id}}/childFolders" })
                 {
-                    var mb = s.User(u);
-                    return Json(MailFolderJson(s.AddFolder(mb, mb.Root, (string)Parse(raw)["displayName"], "IPF.Note")), 201);
-                });
-            });
-            g.MapPost("/users/{u}/mailFolders/{id}/childFolders", async (HttpContext c, string u, string id) =>
-            {
-                var raw = await Raw(c);
-                return Run(s, () =>
-                {
-                    var mb = s.User(u);
-                    return Json(MailFolderJson(s.AddFolder(mb, s.Folder(mb, id), (string)Parse(raw)["displayName"], "IPF.Note")), 201);
-                });
-            });
+                    g.MapGet(route, (HttpContext c, string u) => Run(s, () =>
+                    {
+                        var mb = s.User(u);
+                        return Page(c, mb.Children(Parent(c, mb)).Select(json));
+                    }));
+                    g.MapPost(route, async (HttpContext c, string u) =>
+                    {
+                        var raw = await Raw(c);
+                        return Run(s, () =>
+                        {
+                            var mb = s.User(u);
+                            return Json(json(s.AddFolder(mb, Parent(c, mb), (string)Parse(raw)["displayName"], folderClass)), 201);
+                        });
+                    });
+                }
+            }
 
             // Messages.
             g.MapPost("/users/{u}/mailFolders/{id}/messages", async (HttpContext c, string u, string id) =>
@@ -156,36 +154,6 @@ public static class Graph
                 Json(Select(c, View(s.Item(s.User(u), id).Item)))));
             g.MapGet("/users/{u}/messages/{id}/$value", (string u, string id) => Run(s, () =>
                 Results.Bytes(Mime(s.Item(s.User(u), id).Item), "message/rfc822")));
-
-            // Contact folders: the top level is the children of the mailbox's Contacts folder.
-            g.MapGet("/users/{u}/contactFolders", (HttpContext c, string u) => Run(s, () =>
-            {
-                var mb = s.User(u);
-                return Page(c, mb.Children(ContactsFolder(s, mb, null)).Select(ContactFolderJson));
-            }));
-            g.MapGet("/users/{u}/contactFolders/{id}/childFolders", (HttpContext c, string u, string id) => Run(s, () =>
-            {
-                var mb = s.User(u);
-                return Page(c, mb.Children(s.Folder(mb, id)).Select(ContactFolderJson));
-            }));
-            g.MapPost("/users/{u}/contactFolders", async (HttpContext c, string u) =>
-            {
-                var raw = await Raw(c);
-                return Run(s, () =>
-                {
-                    var mb = s.User(u);
-                    return Json(ContactFolderJson(s.AddFolder(mb, ContactsFolder(s, mb, null), (string)Parse(raw)["displayName"], "IPF.Contact")), 201);
-                });
-            });
-            g.MapPost("/users/{u}/contactFolders/{id}/childFolders", async (HttpContext c, string u, string id) =>
-            {
-                var raw = await Raw(c);
-                return Run(s, () =>
-                {
-                    var mb = s.User(u);
-                    return Json(ContactFolderJson(s.AddFolder(mb, s.Folder(mb, id), (string)Parse(raw)["displayName"], "IPF.Contact")), 201);
-                });
-            });
 
             // Contacts: /contacts is the default Contacts folder.
             foreach (var route in new[] { "/users/{u}/contacts", "/users/{u}/contactFolders/{id}/contacts" })
