@@ -36,16 +36,20 @@ namespace Tests
             Assert.Contains(contacts.GetContactFolders(ref error, User), f => f.id == id);
         }
 
-        [Fact]
-        public void UploadContact_StoresHtmlNotesAsPlainText()
+        [Theory]
+        [InlineData("<html><body><p>Call <b>Monday</b></p></body></html>", "Call Monday")]
+        [InlineData("<html><meta charset=\"utf-8\"><link rel=\"x\"><p>Call Monday</p></html>", "Call Monday")]
+        [InlineData("<html><p>Call &#55357;&#56832;</p></html>", "Call \U0001F600")]
+        [InlineData("{\\rtf1{\\pict\\pngblip 89504e47}Call Monday\\par}", "Call Monday")]
+        public void UploadContact_StoresHtmlNotesAsPlainText(string notes, string expected)
         {
             string folder = NewFolder();
-            string id = Upload(folder, "Dana", "<html><body><p>Call <b>Monday</b></p></body></html>");
+            string id = Upload(folder, "Dana", notes);
             string error = null;
             var stored = contacts.GetContactItemsList(ref error, User, folder).Single();
             Assert.Equal(id, stored.Id);
             Assert.Equal("Dana", stored.displayName);
-            Assert.Equal("Call Monday", stored.personalNotes);
+            Assert.Equal(expected, stored.personalNotes);
         }
 
         [Fact]

@@ -150,6 +150,10 @@ namespace Tests
             Assert.Null(ops.CreateTaskFolder(null, name, TestEnv.Alice, out err));
             Assert.Equal("Conflict", err);
             Assert.Contains(ops.GetTaskFolders(TestEnv.Alice, null, out err), f => f.Id == id.UniqueId && f.DisplayName == name);
+            // A listing of Bob's folders in between leaves the next call for Alice in Alice's mailbox.
+            Assert.NotNull(ops.GetTaskFolders(TestEnv.Bob, null, out err));
+            var second = ops.CreateTaskFolder(null, name + "-2", TestEnv.Alice, out err);
+            Assert.Contains(ops.GetFolders(ref err, TestEnv.Alice, null), f => f.Id == second.UniqueId && f.FolderType == "IPF.Task");
         }
 
         [Fact]
@@ -176,7 +180,7 @@ namespace Tests
             Assert.Equal((id, subject), (listed.Id, listed.Subject));
 
             var t = ops.GetTaskContent(TestEnv.Alice, id, out err);
-            Assert.Equal((subject, "steps"), (t.Subject, t.Body.Text));
+            Assert.Equal((subject, "steps", BodyType.Text), (t.Subject, t.Body.Text, t.Body.BodyType));
             Assert.Equal((Start, Start.AddDays(3)), (t.StartDate.Value.ToUniversalTime(), t.DueDate.Value.ToUniversalTime()));
             Assert.Equal((TaskStatus.InProgress, 40d), (t.Status, t.PercentComplete));
             Assert.Equal((Importance.Low, Sensitivity.Personal), (t.Importance, t.Sensitivity));
@@ -240,28 +244,37 @@ namespace Tests
         }
 
         [Fact]
-        public void Converter_WeeklyPattern_KeepsFirstWeekdayAndPeriod()
+        public void Converter_WeeklyPattern_KeepsEveryWeekdayAndPeriod()
         {
             var cases = new[] {
-                (MapiCalendarDayOfWeek.Tuesday | MapiCalendarDayOfWeek.Thursday, DayOfTheWeek.Tuesday),
-                (MapiCalendarDayOfWeek.Sunday | MapiCalendarDayOfWeek.Saturday, DayOfTheWeek.Sunday),
-                (MapiCalendarDayOfWeek.None, DayOfTheWeek.Monday) };
+                (MapiCalendarDayOfWeek.Tuesday | MapiCalendarDayOfWeek.Thursday, new[] { DayOfTheWeek.Tuesday, DayOfTheWeek.Thursday }),
+                (MapiCalendarDayOfWeek.Sunday | MapiCalendarDayOfWeek.Saturday, new[] { DayOfTheWeek.Sunday, DayOfTheWeek.Saturday }),
+                (MapiCalendarDayOfWeek.None, new[] { DayOfTheWeek.Monday }) };
             foreach (var (days, expected) in cases)
                 foreach (var r in BothPaths(new MapiCalendarWeeklyRecurrencePattern { DayOfWeek = days, Period = 3 }))
                 {
                     var w = Assert.IsType<Recurrence.WeeklyPattern>(r);
-                    Assert.Equal((3, expected, Start), (w.Interval, Assert.Single(w.DaysOfTheWeek), w.StartDate));
+                    Assert.Equal((3, Start), (w.Interval, w.StartDate));
+                    Assert.Equal(expected, w.DaysOfTheWeek.ToArray());
                 }
         }
 
         [Fact]
         public void Converter_MonthlyPattern_PeriodIsIntervalAndDayIsDayOfMonth()
         {
-            foreach (var type in new[] { MapiCalendarRecurrencePatternType.Month, MapiCalendarRecurrencePatternType.MonthNth })
-                foreach (var r in BothPaths(new MapiCalendarYearlyAndMonthlyRecurrencePattern { PatternType = type, Period = 2, Day = 20 }))
+            foreach (var r in BothPaths(new MapiCalendarYearlyAndMonthlyRecurrencePattern { Period = 2, Day = 20 }))
+            {
+                var m = Assert.IsType<Recurrence.MonthlyPattern>(r);
+                Assert.Equal((2, 20), (m.Interval, m.DayOfMonth));
+            }
+            // An Nth rule: the second Tuesday, the last Friday.
+            var nth = new[] { (MapiCalendarDayOfWeek.Tuesday, MapiCalendarRecurrencePatternPosition.Second, DayOfTheWeek.Tuesday, DayOfTheWeekIndex.Second),
+                (MapiCalendarDayOfWeek.Friday, MapiCalendarRecurrencePatternPosition.Last, DayOfTheWeek.Friday, DayOfTheWeekIndex.Last) };
+            foreach (var (day, position, expDay, expIndex) in nth)
+                foreach (var r in BothPaths(new MapiCalendarYearlyAndMonthlyRecurrencePattern { PatternType = MapiCalendarRecurrencePatternType.MonthNth, Period = 2, DayOfWeek = day, Position = position }))
                 {
-                    var m = Assert.IsType<Recurrence.MonthlyPattern>(r);
-                    Assert.Equal((2, 20), (m.Interval, m.DayOfMonth));
+                    var m = Assert.IsType<Recurrence.RelativeMonthlyPattern>(r);
+                    Assert.Equal((2, expDay, expIndex), (m.Interval, m.DayOfTheWeek, m.DayOfTheWeekIndex));
                 }
         }
 

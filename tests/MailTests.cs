@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Aspose.Email.Mapi;
 using MOCommunicator;
@@ -79,6 +80,9 @@ namespace Tests
         {
             var sent = Message(TestEnv.Unique("mime"));
             sent.Attachments.Add(new MapiAttachment { LongFileName = "data.bin", BinaryData = new byte[] { 7, 8, 9 } });
+            var eml = new MemoryStream();
+            new MapiMessage { Subject = "attached mail", Body = "inner" }.Save(eml, Aspose.Email.SaveOptions.DefaultEml);
+            sent.Attachments.Add(new MapiAttachment { LongFileName = "fwd.eml", MimeTag = "message/rfc822", ObjectData = new MapiObjectProperty(eml.ToArray()) });
             string id = Upload(NewFolder(), sent);
 
             string error = null;
@@ -89,12 +93,14 @@ namespace Tests
             Assert.Equal(new[] { (MapiRecipientType.To, TestEnv.Bob), (MapiRecipientType.Cc, TestEnv.Carol) },
                 back.Recipients.Select(r => (r.RecipientType, r.EmailAddress)));
             Assert.Equal(new byte[] { 7, 8, 9 }, back.Attachments.Single(a => a.LongFileName == "data.bin").BinaryData);
+            Assert.Equal("attached mail", mail.ConvertMimeToMapi(back.Attachments.Single(a => a.LongFileName == "fwd.eml").BinaryData, ref error).Subject);
         }
 
         [Fact]
         public void CreateMail_FromConvertedJson_StoresMessage()
         {
             var mapi = Message(TestEnv.Unique("json"));
+            mapi.ClientSubmitTime = new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc);
             string error = null;
             string json = mail.ConvertMapiMsgToJson(mapi, ref error);
             string id = mail.CreateMail(json, NewFolder(), User, ref error);
@@ -102,6 +108,7 @@ namespace Tests
             var stored = Stored(id);
             Assert.Equal(mapi.Subject, (string)stored["subject"]);
             Assert.Equal(TestEnv.Carol, (string)stored["ccRecipients"][0]["emailAddress"]["address"]);
+            Assert.Equal("2021-03-04T05:06:07Z", (string)stored["singleValueExtendedProperties"].Single(p => (string)p["id"] == "SystemTime 0x0039")["value"]);
         }
 
         [Fact]

@@ -39,18 +39,20 @@ namespace Tests
             return XDocument.Load(PathHelper.GetSessionXmlPath(jobId)).Root.Elements("Session").Single();
         }
 
+        /// <summary>A job that can't be loaded fails with the reason as remark; one without mappings ends with the reason as status.</summary>
         [Theory]
-        [InlineData(null, "Invalid or missing job file")]
-        [InlineData(" \n", "Job file is empty")]
-        [InlineData("{\"Id\":", "Failed to parse job file: ")]
-        [InlineData("null", "Deserialized job is null")]
-        [InlineData("{\"Id\":\"j\"}", "Job is missing destination credentials")]
-        [InlineData("{\"DestinationCredential\":{\"TenantId\":\"bm90IHNlYWxlZA==\",\"ClientId\":\"eA==\",\"ClientSecret\":\"eA==\"}}", "Failed to decrypt credentials: ")]
-        [InlineData("{\"DestinationCredential\":CRED,\"UserMappingList\":[]}", "No user mappings found")]
-        public void Main_UnusableJob_EndsSessionWithReason(string json, string reason)
+        [InlineData(null, "Failed", "Invalid or missing job file")]
+        [InlineData(" \n", "Failed", "Job file is empty")]
+        [InlineData("{\"Id\":", "Failed", "Failed to parse job file: ")]
+        [InlineData("null", "Failed", "Deserialized job is null")]
+        [InlineData("{\"Id\":\"j\"}", "Failed", "Job is missing destination credentials")]
+        [InlineData("{\"DestinationCredential\":{\"TenantId\":\"bm90IHNlYWxlZA==\",\"ClientId\":\"eA==\",\"ClientSecret\":\"eA==\"}}", "Failed", "Failed to decrypt credentials: ")]
+        [InlineData("{\"DestinationCredential\":CRED,\"UserMappingList\":[]}", "No user mappings found", null)]
+        public void Main_UnusableJob_EndsSessionWithReason(string json, string status, string remark)
         {
             var session = RunMain(TestEnv.Unique("bad"), json);
-            Assert.StartsWith(reason, (string)session.Attribute("Status"));
+            Assert.Equal(status, (string)session.Attribute("Status"));
+            if (remark != null) Assert.StartsWith(remark, (string)session.Attribute("Remark"));
             Assert.NotNull(session.Attribute("End"));
         }
 

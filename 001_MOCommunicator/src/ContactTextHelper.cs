@@ -50,9 +50,11 @@ namespace MOCommunicator
                 "article", "header", "footer", "nav"
             };
 
+            // meta and link are void elements with no close tag, so they are not skip tags: the
+            // tag itself is dropped like any other.
             var skipTags = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
-                "script", "style", "head", "meta", "link", "noscript"
+                "script", "style", "head", "noscript"
             };
 
             string skipContentForTag = null;
@@ -164,13 +166,18 @@ namespace MOCommunicator
                 case "&yen;": return "¥";
             }
 
-            // Decimal form: "&#8212;" gives substring "8212". An out-of-range value makes
-            // ConvertFromUtf32 throw, and this branch does not catch it.
+            // Decimal form: "&#8212;" gives substring "8212". A surrogate half is kept as that
+            // char, so a pair of them ("&#55357;&#56832;") gives the one character; other
+            // out-of-range values fall through to the name fallback.
             if (entity.StartsWith("&#") && !entity.StartsWith("&#x") && entity.EndsWith(";"))
             {
                 var numStr = entity.Substring(2, entity.Length - 3);
                 if (int.TryParse(numStr, out int cp))
-                    return char.ConvertFromUtf32(cp);
+                {
+                    if (cp >= 0xD800 && cp <= 0xDFFF)
+                        return ((char)cp).ToString();
+                    try { return char.ConvertFromUtf32(cp); } catch { }
+                }
             }
 
             // Hex form: "&#x2014;" gives "2014" parsed base 16; parse or range failures fall
@@ -240,6 +247,7 @@ namespace MOCommunicator
                                 case "latentstyles":
                                 case "pnseclvl":
                                 case "info":
+                                case "pict":
                                     inSkipGroup = true;
                                     break;
                             }

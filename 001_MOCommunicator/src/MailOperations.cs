@@ -245,8 +245,9 @@ namespace MOCommunicator
             {
                 try
                 {
-                    // Skip any attachment with no data
-                    if (att.BinaryData == null || att.BinaryData.Length == 0)
+                    // Skip any attachment with no data; an attached email has its data in
+                    // ObjectData, not in BinaryData.
+                    if ((att.BinaryData == null || att.BinaryData.Length == 0) && att.ObjectData == null)
                     {
                         m_objLogger?.WriteLog(
                             "[WARN] Skipping attachment with null/empty bytes. Name=" + att.LongFileName,
@@ -324,7 +325,9 @@ namespace MOCommunicator
         {
             try
             {
-                string nowUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+                // The submit time falls back to the current UTC time when it is absent.
+                string submitUtc = (mapi.ClientSubmitTime != DateTime.MinValue ? mapi.ClientSubmitTime.ToUniversalTime() : DateTime.UtcNow)
+                                    .ToString("yyyy-MM-ddTHH:mm:ssZ");
                 // The delivery time falls back to the current UTC time when it is absent. The same
                 // value is written as sentDateTime and into the 0x0E06 property.
                 string deliveryUtc = (mapi.DeliveryTime != DateTime.MinValue ? mapi.DeliveryTime.ToUniversalTime() : DateTime.UtcNow)
@@ -356,15 +359,14 @@ namespace MOCommunicator
                         new Dictionary<string, object>
                         {
                             // These three extended properties are fixed for every message. The
-                            // 0x0039 property gets the conversion time, not the original send
-                            // time.
+                            // 0x0039 property gets the original send time.
                             ["id"] = "Integer 0x0E07",
                             ["value"] = "4"
                         },
                         new Dictionary<string, object>
                         {
                             ["id"] = "SystemTime 0x0039",
-                            ["value"] = nowUtc
+                            ["value"] = submitUtc
                         },
                         new Dictionary<string, object>
                         {
@@ -380,13 +382,13 @@ namespace MOCommunicator
 
                 // --- Attachments (inline Base64) ---
                 var atts = mapi.Attachments?
-                    .Where(a => a.BinaryData != null)
+                    .Where(a => a.BinaryData != null || a.ObjectData != null)
                     .Select(a => new Dictionary<string, object>
                     {
                         ["@odata.type"] = "#microsoft.graph.fileAttachment",
                         ["name"] = a.DisplayName ?? "attachment",
                         ["contentType"] = a.MimeTag ?? "application/octet-stream",
-                        ["contentBytes"] = Convert.ToBase64String(a.BinaryData)
+                        ["contentBytes"] = Convert.ToBase64String(a.BinaryData ?? a.ObjectData.Data)
                     })
                     .ToList();
 

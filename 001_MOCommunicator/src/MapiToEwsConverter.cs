@@ -47,7 +47,7 @@ namespace MOCommunicator
                 ewsTask.Subject = string.IsNullOrWhiteSpace(mapiTask.Subject) == false
                     ? mapiTask.Subject
                     : "No Subject";
-                ewsTask.Body = new MessageBody(mapiTask.Body ?? string.Empty);
+                ewsTask.Body = new MessageBody(BodyType.Text, mapiTask.Body ?? string.Empty);
                 // Sentinel dates such as MinValue, 1970 or earlier, and 4500 or later are left
                 // unset instead of being written to EWS.
                 if (IsValidDate(mapiTask.StartDate)) ewsTask.StartDate = mapiTask.StartDate;
@@ -234,14 +234,12 @@ namespace MOCommunicator
                             if (recurrence is not MapiCalendarWeeklyRecurrencePattern weekly)
                                 return null;
 
-                            // The EWS weekly pattern receives exactly one day, the first set flag
-                            // from ConvertMapiDayOfWeekToEws, even when the source pattern covers
-                            // several days.
-                            var dayOfWeek = ConvertMapiDayOfWeekToEws(weekly.DayOfWeek);
+                            // The EWS weekly pattern receives every day set in the source pattern.
+                            var daysOfWeek = ConvertMapiDaysOfWeekToEws(weekly.DayOfWeek);
                             return new Microsoft.Exchange.WebServices.Data.Recurrence.WeeklyPattern(
                                 start,
                                 (int)weekly.Period,
-                                new[] { dayOfWeek }
+                                daysOfWeek
                             );
                         }
                     },
@@ -262,10 +260,12 @@ namespace MOCommunicator
                             if (recurrence is not MapiCalendarYearlyAndMonthlyRecurrencePattern monthly)
                                 return null;
 
-                            return new Microsoft.Exchange.WebServices.Data.Recurrence.MonthlyPattern(
+                            // MAPI counts the week of the month from 1 (5 is the last), EWS from 0.
+                            return new Microsoft.Exchange.WebServices.Data.Recurrence.RelativeMonthlyPattern(
                                 start,
                                 (int)monthly.Period,
-                                (int)monthly.Day
+                                ConvertMapiDayOfWeekToEws(monthly.DayOfWeek),
+                                (DayOfTheWeekIndex)((int)monthly.Position - 1)
                             );
                         }
                     },
@@ -341,9 +341,9 @@ namespace MOCommunicator
             }
             catch (Exception ex)
             {
-                // Any failure while building the recurrence yields null. The caller checks for
-                // null and keeps the task without a recurrence.
-                return null;
+                // Any failure while building the recurrence goes to the caller, which logs it and
+                // keeps the task without a recurrence.
+                throw;
             }
         }
 
@@ -615,13 +615,13 @@ namespace MOCommunicator
                         if (pattern is not MapiCalendarWeeklyRecurrencePattern weekly)
                             return null;
 
-                        // Only one day of the week reaches the EWS pattern, the first set flag in
-                        // Sunday-to-Saturday order.
-                        var dayOfWeek = ConvertMapiDayOfWeekToEws(weekly.DayOfWeek);
+                        // Every set day of the week reaches the EWS pattern, in Sunday-to-Saturday
+                        // order.
+                        var daysOfWeek = ConvertMapiDaysOfWeekToEws(weekly.DayOfWeek);
                         return new Recurrence.WeeklyPattern(
                             start,
                             (int)weekly.Period,
-                            new[] { dayOfWeek }
+                            daysOfWeek
                         );
                     }
                 },
@@ -642,10 +642,12 @@ namespace MOCommunicator
                         if (pattern is not MapiCalendarYearlyAndMonthlyRecurrencePattern monthly)
                             return null;
 
-                        return new Recurrence.MonthlyPattern(
+                        // MAPI counts the week of the month from 1 (5 is the last), EWS from 0.
+                        return new Recurrence.RelativeMonthlyPattern(
                             start,
                             (int)monthly.Period,
-                            (int)monthly.Day
+                            ConvertMapiDayOfWeekToEws(monthly.DayOfWeek),
+                            (DayOfTheWeekIndex)((int)monthly.Position - 1)
                         );
                     }
                 },
@@ -715,12 +717,24 @@ namespace MOCommunicator
                 { MapiCalendarDayOfWeek.Saturday,  Microsoft.Exchange.WebServices.Data.DayOfTheWeek.Saturday }
             };
             // Days are tested in the order Sunday through Saturday and only the first flag that is
-            // set is returned. A weekly pattern on Tuesday and Thursday therefore becomes a
-            // Tuesday-only pattern. When no flag matches, Monday is returned.
+            // set is returned. When no flag matches, Monday is returned.
             foreach (var pair in mapping)
                 if (mapiDay.HasFlag(pair.Key))
                     return pair.Value;
             return Microsoft.Exchange.WebServices.Data.DayOfTheWeek.Monday;
+        }
+
+        /// <summary>
+        /// Every day whose flag is set, Sunday through Saturday, so Tuesday and Thursday give both
+        /// days; with no flag set, Monday alone.
+        /// </summary>
+        private static Microsoft.Exchange.WebServices.Data.DayOfTheWeek[] ConvertMapiDaysOfWeekToEws(MapiCalendarDayOfWeek mapiDays)
+        {
+            var days = new List<Microsoft.Exchange.WebServices.Data.DayOfTheWeek>();
+            for (int flag = (int)MapiCalendarDayOfWeek.Sunday; flag <= (int)MapiCalendarDayOfWeek.Saturday; flag <<= 1)
+                if (mapiDays.HasFlag((MapiCalendarDayOfWeek)flag))
+                    days.Add(ConvertMapiDayOfWeekToEws((MapiCalendarDayOfWeek)flag));
+            return days.Count > 0 ? days.ToArray() : new[] { ConvertMapiDayOfWeekToEws(mapiDays) };
         }
 
         /// <summary>Skip obviously invalid/sentinel dates.</summary>

@@ -38,9 +38,10 @@ namespace MOCommunicator
                 var defaultDomain = result.value.FirstOrDefault(d => d.isDefault == true);
                 DomainName = defaultDomain?.id; // will be null if not found
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                // A failed call has already put its body in Error; otherwise the exception says why.
+                if (string.IsNullOrEmpty(Error)) Error = ex.Message;
             }
 
             return DomainName;

@@ -237,9 +237,9 @@ namespace MOCommunicator
                         ConnectivityGuard.WaitUntilInternetAvailable(logger, ctrl);
                         logger?.WriteLog($"Token expired (401). Attempt {attempt}/{maxRetries}.", 313, "ExecuteWithRetry");
 
-                        // attempt < maxRetries - 1, so with maxRetries 3 only attempt 1 sleeps and
-                        // retries; attempt 2 returns the 401.
-                        if (attempt < maxRetries - 1)
+                        // attempt < maxRetries, so with maxRetries 3 attempts 1 and 2 sleep and
+                        // retry; attempt 3 returns the 401.
+                        if (attempt < maxRetries)
                         {
                             Thread.Sleep(defaultDelayMs);
                             continue;

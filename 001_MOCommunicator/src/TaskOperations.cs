@@ -44,14 +44,16 @@ namespace MOCommunicator
             try
             {
                 var taskFolders = GetTaskFolders(userId, folderId, out error);
-                // Every entry is tagged IPF.Contact, even though the folders come from the task
-                // folder listing. The caller's folderId is recorded as the parent of every entry.
+                // A failed listing returns null with the reason already in error.
+                if (taskFolders == null) return new List<MailFolder>();
+                // Every entry is tagged IPF.Task. The caller's folderId is recorded as the parent
+                // of every entry.
                 var list = taskFolders.Select(f => new MailFolder
                 {
                     Id = f.Id,
                     DisplayName = f.DisplayName,
                     ParentId = folderId,
-                    FolderType = "IPF.Contact"
+                    FolderType = "IPF.Task"
                 }).ToList();
 
                 return list;
@@ -128,13 +130,13 @@ namespace MOCommunicator
             try
             {
                 string error = null;
+                m_objTokenHandler = objTokenHandler;
+                m_objLogger = objLogger;
+                m_ctrl = ctrl;
                 // The service obtained here is neither impersonated nor timestamped. Because
                 // _currentUserSmtp stays null, the first GetOrRefreshService call always fetches a
                 // new one.
                 _service = objTokenHandler.GetExchangeService(out error);
-                m_objTokenHandler = objTokenHandler;
-                m_objLogger = objLogger;
-                m_ctrl = ctrl;
             }
             catch (Exception ex)
             {
@@ -232,9 +234,8 @@ namespace MOCommunicator
             try
             {
                 // This method builds a fresh service every time instead of going through
-                // GetOrRefreshService, but it still overwrites the cached _service and its
-                // impersonation. As a result, the cached user and expiry no longer describe the
-                // service object that is now stored.
+                // GetOrRefreshService, and records its user and expiry in the cache fields so that
+                // they keep describing the service object that is now stored.
                 _service = m_objTokenHandler.GetExchangeService(out error);
                 if (_service == null || !string.IsNullOrEmpty(error))
                 {
@@ -244,6 +245,8 @@ namespace MOCommunicator
                 }
 
                 _service.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, userId);
+                _currentUserSmtp = userId;
+                _serviceExpiry = DateTime.UtcNow.AddMinutes(55);
                 FolderId baseFolderId;
                 if (string.IsNullOrEmpty(parentFolderId))
                 {
@@ -272,6 +275,8 @@ namespace MOCommunicator
                     {
                         return _service.FindFolders(baseFolderId, view);
                     }, ref error, m_objLogger, m_ctrl);
+                    // A page that fails after the retries ends the listing with null and its error.
+                    if (results == null) return null;
 
                     // Process each folder in the result.
                     foreach (var folder in results.Folders)

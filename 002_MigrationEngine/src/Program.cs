@@ -582,12 +582,13 @@ namespace MigrationEngine
             try
             {
                 // Totals are counted before any reader runs, so the shared coordinator can compute
-                // percentages. If counting fails, the method returns Failed and error stays null.
+                // percentages. If counting fails, the method returns Failed with the reason in error.
                 progressCtrl.CountAndSetTotal(); // count first , stats store
             }
             catch (Exception ex)
             {
                 logger.WriteLog($"[ERROR][CountAndSetTotal] {ex.Message}",443, "MigrateAllTypes");
+                error = ex.Message;
                 return MigrationStatus.Failed;
             }
 
@@ -954,8 +955,8 @@ namespace MigrationEngine
         {
             // Callers treat the null return as "session already ended" and stop there.
             Console.WriteLine(reason);
-            // The reason text is passed as the session status.
-            EndSession(s, sessionId, reason);
+            // The session ends as Failed with the reason text as its remark.
+            EndSession(s, sessionId, "Failed", reason);
             return null;
         }
 

@@ -8,6 +8,7 @@ namespace Microsoft.Exchange.WebServices.Data
     public enum BasePropertySet { IdOnly, FirstClassProperties }
     public enum BodyType { HTML, Text }
     public enum DayOfTheWeek { Sunday, Monday, Tuesday, Wednesday, Thursday, Friday, Saturday, Day, Weekday, WeekendDay }
+    public enum DayOfTheWeekIndex { First, Second, Third, Fourth, Last }
     public enum Month { January = 1, February, March, April, May, June, July, August, September, October, November, December }
     public enum Importance { Low, Normal, High }
     public enum Sensitivity { Normal, Personal, Private, Confidential }

@@ -1,5 +1,6 @@
 // Stand-in for the EWS managed API: recurrence patterns. On the wire: {"Type","StartDate","Interval","DaysOfTheWeek",
-// "DayOfMonth","Month","EndDate","NumberOfOccurrences"}, members a pattern lacks left out.
+// "DayOfMonth","DayOfTheWeek","DayOfTheWeekIndex","Month","EndDate","NumberOfOccurrences"}, members a pattern lacks
+// left out.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,6 +42,14 @@ namespace Microsoft.Exchange.WebServices.Data
             public int DayOfMonth { get; set; }
         }
 
+        public sealed class RelativeMonthlyPattern : IntervalPattern
+        {
+            public RelativeMonthlyPattern(DateTime startDate, int interval, DayOfTheWeek dayOfTheWeek, DayOfTheWeekIndex dayOfTheWeekIndex)
+                : base(startDate, interval) { DayOfTheWeek = dayOfTheWeek; DayOfTheWeekIndex = dayOfTheWeekIndex; }
+            public DayOfTheWeek DayOfTheWeek { get; set; }
+            public DayOfTheWeekIndex DayOfTheWeekIndex { get; set; }
+        }
+
         public sealed class YearlyPattern : Recurrence
         {
             public YearlyPattern(DateTime startDate, Month month, int dayOfMonth) : base(startDate) { Month = month; DayOfMonth = dayOfMonth; }
@@ -54,6 +63,7 @@ namespace Microsoft.Exchange.WebServices.Data
             if (this is IntervalPattern ip) o["Interval"] = ip.Interval;
             if (this is WeeklyPattern w) o["DaysOfTheWeek"] = new JArray(w.DaysOfTheWeek.Select(d => d.ToString()));
             if (this is MonthlyPattern m) o["DayOfMonth"] = m.DayOfMonth;
+            if (this is RelativeMonthlyPattern rm) { o["DayOfTheWeek"] = rm.DayOfTheWeek.ToString(); o["DayOfTheWeekIndex"] = rm.DayOfTheWeekIndex.ToString(); }
             if (this is YearlyPattern y) { o["Month"] = y.Month.ToString(); o["DayOfMonth"] = y.DayOfMonth; }
             if (EndDate.HasValue) o["EndDate"] = EndDate.Value;
             if (NumberOfOccurrences.HasValue) o["NumberOfOccurrences"] = NumberOfOccurrences;
@@ -73,6 +83,10 @@ namespace Microsoft.Exchange.WebServices.Data
                         .Select(t => (DayOfTheWeek)Enum.Parse(typeof(DayOfTheWeek), (string)t)).ToArray());
                     break;
                 case "Monthly": r = new MonthlyPattern(start, interval, day); break;
+                case "RelativeMonthly":
+                    r = new RelativeMonthlyPattern(start, interval, (DayOfTheWeek)Enum.Parse(typeof(DayOfTheWeek), (string)o["DayOfTheWeek"]),
+                        (DayOfTheWeekIndex)Enum.Parse(typeof(DayOfTheWeekIndex), (string)o["DayOfTheWeekIndex"]));
+                    break;
                 case "Yearly": r = new YearlyPattern(start, (Month)Enum.Parse(typeof(Month), (string)o["Month"]), day); break;
                 default: throw new FormatException($"Unknown recurrence type '{o["Type"]}'.");
             }

@@ -1,5 +1,5 @@
 // Stand-in for Aspose.Email.Mapi calendar items: MapiCalendar with attendees, time zone and recurrence.
-// Enum values are the MAPI ones ([MS-OXOCAL]: busy status, recurrence pattern and end types, week days).
+// Enum values are the MAPI ones ([MS-OXOCAL]: busy status, recurrence pattern and end types, week days, week of the month).
 // In JSON a recurrence pattern's class follows its "PatternType" (Day, Week, or a month/year type).
 using System;
 using Aspose.Email.Storage.Pst;
@@ -19,6 +19,9 @@ namespace Aspose.Email.Mapi
 
     [Flags]
     public enum MapiCalendarDayOfWeek { None = 0, Sunday = 1, Monday = 2, Tuesday = 4, Wednesday = 8, Thursday = 0x10, Friday = 0x20, Saturday = 0x40 }
+
+    /// <summary>Which week of the month an Nth pattern falls in; MAPI numbers them 1 to 5, 5 being the last.</summary>
+    public enum MapiCalendarRecurrencePatternPosition { None = 0, First = 1, Second = 2, Third = 3, Fourth = 4, Last = 5 }
 
     public class MapiCalendarTimeZone
     {
@@ -59,6 +62,9 @@ namespace Aspose.Email.Mapi
         public MapiCalendarYearlyAndMonthlyRecurrencePattern() { PatternType = MapiCalendarRecurrencePatternType.Month; }
         /// <summary>Day of the month.</summary>
         public uint Day { get; set; }
+        /// <summary>For an Nth pattern (such as the second Tuesday): the day of the week and its week of the month.</summary>
+        public MapiCalendarDayOfWeek DayOfWeek { get; set; }
+        public MapiCalendarRecurrencePatternPosition Position { get; set; }
     }
 
     public class MapiCalendarRecurrence

@@ -42,17 +42,25 @@ namespace Aspose.Email.Mapi
 
     public class MapiAttachment
     {
+        /// <summary>A file's bytes; null for an attached message, whose data is in ObjectData.</summary>
         public byte[] BinaryData { get; set; }
         public string FileName { get; set; }
         public string LongFileName { get; set; }
         public string DisplayName { get; set; }
         public string MimeTag { get; set; }
 
-        /// <summary>For an attached message (MimeTag message/rfc822): its data, else null.</summary>
+        /// <summary>For an attached message (MimeTag message/rfc822): its EML bytes, else null.</summary>
         [JsonIgnore]
-        public MapiObjectProperty ObjectData =>
-            BinaryData != null && string.Equals(MimeTag, "message/rfc822", StringComparison.OrdinalIgnoreCase)
-                ? new MapiObjectProperty(BinaryData) : null;
+        public MapiObjectProperty ObjectData { get; set; }
+
+        // In a stand-in store file an attached message is given as base64 BinaryData with MimeTag message/rfc822.
+        [System.Runtime.Serialization.OnDeserialized]
+        void Deserialized(System.Runtime.Serialization.StreamingContext context)
+        {
+            if (BinaryData == null || !string.Equals(MimeTag, "message/rfc822", StringComparison.OrdinalIgnoreCase)) return;
+            ObjectData = new MapiObjectProperty(BinaryData);
+            BinaryData = null;
+        }
     }
 
     public class MapiAttachmentCollection : List<MapiAttachment> { }
@@ -105,13 +113,14 @@ namespace Aspose.Email.Mapi
                         att.MimeTag = "message/rfc822";
                         att.DisplayName = mp.Message.Subject;
                         att.LongFileName = att.FileName = entity.ContentDisposition?.FileName ?? (mp.Message.Subject ?? "message") + ".eml";
+                        att.ObjectData = new MapiObjectProperty(ms.ToArray());
                     }
                     else if (entity is MimePart part)
                     {
                         part.Content?.DecodeTo(ms);
                         att.LongFileName = att.FileName = att.DisplayName = part.FileName;
+                        att.BinaryData = ms.ToArray();
                     }
-                    att.BinaryData = ms.ToArray();
                 }
                 msg.Attachments.Add(att);
             }
@@ -142,7 +151,7 @@ namespace Aspose.Email.Mapi
             {
                 string name = a.LongFileName ?? a.FileName ?? a.DisplayName ?? "attachment";
                 if (a.ObjectData != null)
-                    using (var ms = new MemoryStream(a.BinaryData))
+                    using (var ms = new MemoryStream(a.ObjectData.Data))
                         builder.Attachments.Add(new MessagePart
                         {
                             Message = MimeMessage.Load(ms),
