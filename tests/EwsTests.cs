@@ -114,7 +114,15 @@ namespace Tests
         {
             var cal = Cal(); string err = null; var subject = TestEnv.Unique("copy");
             var folder = cal.CreateFolder(TestEnv.Unique("cal"), null, TestEnv.Alice, ref err);
-            var src = cal.getEventContent(TestEnv.Alice, cal.CreateAppointmentMapiInTarget(Meeting(subject), new FolderId(folder), TestEnv.Alice, ref err), ref err);
+            // Saved directly, so the source carries an attached mail besides the file.
+            var service = TestEnv.Tokens().GetExchangeService(out err);
+            service.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, TestEnv.Alice);
+            var made = MapiToEwsConverter.ConvertToEwsAppointment(service, Meeting(subject), TestEnv.Logger());
+            var eml = Encoding.UTF8.GetBytes("Subject: minutes\r\n\r\nbudget agreed\r\n");
+            var mail = made.Attachments.AddItemAttachment<EmailMessage>();
+            mail.Name = "minutes"; mail.Item.MimeContent = new MimeContent("UTF-8", eml);
+            made.Save(new FolderId(folder), SendInvitationsMode.SendToNone);
+            var src = cal.getEventContent(TestEnv.Alice, made.Id.UniqueId, ref err);
 
             var newId = cal.CreateAppointmentInTarget(src, null, TestEnv.Bob, ref err);
             Assert.True(newId != null, err);
@@ -123,9 +131,10 @@ namespace Tests
             Assert.Equal(("<p>agenda</p>", Start), (copy.Body.Text, copy.Start.ToUniversalTime()));
             Assert.Equal(new[] { "room@contoso.test", TestEnv.Bob }, copy.RequiredAttendees.Select(x => x.Address));
             Assert.Equal(2, Assert.IsType<Recurrence.WeeklyPattern>(copy.Recurrence).Interval);
-            var att = Assert.IsType<FileAttachment>(Assert.Single(copy.Attachments));
-            att.Load();
-            Assert.Equal(Bytes, att.Content);
+            var atts = copy.Attachments.Select(a => Assert.IsType<FileAttachment>(a)).ToList();
+            Assert.Equal(new[] { "agenda.txt", "minutes.eml" }, atts.Select(a => a.Name));
+            atts.ForEach(a => a.Load());
+            Assert.Equal(new[] { Bytes, eml }, atts.Select(a => a.Content));
         }
 
         [Fact]

@@ -23,9 +23,10 @@ namespace MOCommunicator
         {
             try
             {
-                // GetCalendarFolders returns null when no service can be obtained, so Select would
-                // throw here and the catch turns that into an empty list.
+                // GetCalendarFolders returns null when no service can be obtained; error then already
+                // holds the reason, so an empty list is returned without touching it.
                 var eventFolders = GetCalendarFolders(userId, folderId, ref error);
+                if (eventFolders == null) return new List<MailFolder>();
                 var result = eventFolders.Select(f => new MailFolder
                 {
                     Id = f.Id,
@@ -410,9 +411,9 @@ namespace MOCommunicator
                 {
                     newAppointment.IsReminderSet = true;
                     var reminderMin = SafeGetProperty(() => sourceAppointment.ReminderMinutesBeforeStart, 15);
-                    // A reminder of zero or less is not copied, so the server's own default offset
-                    // applies while the reminder stays on.
-                    if (reminderMin > 0) newAppointment.ReminderMinutesBeforeStart = reminderMin;
+                    // A negative reminder is not copied, so the server's own default offset applies
+                    // while the reminder stays on; zero (a reminder at the start) is copied.
+                    if (reminderMin >= 0) newAppointment.ReminderMinutesBeforeStart = reminderMin;
                 }
 
                 // --- Free/Busy ---
@@ -491,16 +492,19 @@ namespace MOCommunicator
                                 {
                                     // Empty or missing file content is not copied, so zero-byte
                                     // file attachments are dropped.
-                                    newAppointment.Attachments.AddFileAttachment(fileAtt.Name, fileAtt.Content);
+                                    var newFileAtt = newAppointment.Attachments.AddFileAttachment(fileAtt.Name, fileAtt.Content);
+                                    newFileAtt.IsInline = fileAtt.IsInline;
+                                    newFileAtt.ContentId = fileAtt.ContentId;
                                 }
                             }
                             else if (attachment is ItemAttachment itemAtt)
                             {
                                 if (!string.IsNullOrEmpty(itemAtt.Id))
                                 {
-                                    // Item attachments are loaded but not added to the new
-                                    // appointment.
-                                    itemAtt.Load();
+                                    // Item attachments (an attached mail, say) are loaded with
+                                    // their MIME content and added as .eml file attachments.
+                                    itemAtt.Load(ItemSchema.MimeContent);
+                                    newAppointment.Attachments.AddFileAttachment(itemAtt.Name + ".eml", itemAtt.Item.MimeContent.Content);
                                 }
                             }
                         }

@@ -1,5 +1,7 @@
 // Stand-in for Exchange Web Services: POST /EWS/Exchange.asmx/{Operation} with the JSON protocol the EWS client
 // stand-in speaks (FindFolders, CreateFolder, FindItems, CreateItem, GetItem, GetAttachment) over the same store.
+// An attachment is a file (Content) or an item (Item, the attached item's JSON with its MimeContent); GetItem lists
+// the attachments by Kind, GetAttachment answers one with its Content or Item.
 using Newtonsoft.Json.Linq;
 
 namespace O365StandIn;
@@ -74,8 +76,15 @@ public static class Ews
                 {
                     var id = Store.NewId();
                     var content = (string)a["Content"] ?? "";
-                    s.Attachments[id] = new JObject { ["Id"] = id, ["Name"] = a["Name"], ["ContentType"] = a["ContentType"], ["Content"] = content };
-                    meta.Add(new JObject { ["Id"] = id, ["Name"] = a["Name"], ["ContentType"] = a["ContentType"], ["Size"] = Convert.FromBase64String(content).Length });
+                    var attached = a["Item"] as JObject;
+                    var m = new JObject
+                    {
+                        ["Id"] = id, ["Kind"] = attached != null ? "Item" : "File", ["Name"] = a["Name"], ["ContentType"] = a["ContentType"],
+                        ["IsInline"] = a["IsInline"], ["ContentId"] = a["ContentId"]
+                    };
+                    s.Attachments[id] = attached != null ? new JObject(m) { ["Item"] = attached } : new JObject(m) { ["Content"] = content };
+                    if (attached == null) m["Size"] = Convert.FromBase64String(content).Length;
+                    meta.Add(m);
                     ids.Add(id);
                 }
                 item["Attachments"] = meta;

@@ -1,6 +1,7 @@
 // Stand-in for the EWS managed API: an item. Properties live in a bag named as the real API names them; Save sends
-// the bag as the item JSON (CreateItem), Bind/FindItems fill an item from the server's JSON, after which a property
-// the server did not return throws ServiceObjectPropertyException, as an unloaded property does in the real API.
+// the bag as the item JSON (CreateItem), with the attachments (an attached item as its own bag), Bind/FindItems fill
+// an item from the server's JSON (GetAttachment an attached one), after which a property the server did not return
+// throws ServiceObjectPropertyException, as an unloaded property does in the real API.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,6 +30,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public bool IsReminderSet { get => Get<bool>(); set => Set(value); }
         public int ReminderMinutesBeforeStart { get => Get<int>(); set => Set(value); }
         public DateTime ReminderDueBy { get => Get<DateTime>(); set => Set(value); }
+        public MimeContent MimeContent { get => Get<MimeContent>(); set => Set(value); }
 
         public AttachmentCollection Attachments =>
             attachments ?? (loaded == null ? attachments = new AttachmentCollection(this) : throw new ServiceObjectPropertyException("Attachments"));
@@ -36,17 +38,27 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>Creates the item in the folder (CreateItem), then takes the new Id and the attachments' ids.</summary>
         public void Save(FolderId parentFolderId)
         {
-            var item = new JObject { ["ItemClass"] = ItemClass };
-            foreach (var kv in values.Where(kv => kv.Value != null)) item[kv.Key] = JToken.FromObject(kv.Value, Json.Serializer);
-            var files = attachments?.OfType<FileAttachment>().ToList() ?? new List<FileAttachment>();
-            item["Attachments"] = new JArray(files.Select(a => new JObject
+            var item = ToJson();
+            var all = attachments?.ToList() ?? new List<Attachment>();
+            item["Attachments"] = new JArray(all.Select(a =>
             {
-                ["Name"] = a.Name, ["ContentType"] = a.ContentType, ["Content"] = Convert.ToBase64String(a.Content ?? new byte[0])
+                var j = new JObject { ["Name"] = a.Name, ["ContentType"] = a.ContentType, ["IsInline"] = a.IsInline, ["ContentId"] = a.ContentId };
+                if (a is ItemAttachment ia) j["Item"] = ia.Item.ToJson();
+                else j["Content"] = Convert.ToBase64String(((FileAttachment)a).Content ?? new byte[0]);
+                return j;
             }));
             var r = Service.Call("CreateItem", parentFolderId.Mailbox, new JObject { ["ParentFolderId"] = parentFolderId.ToJson(), ["Item"] = item });
             Id = new ItemId((string)r["Id"]);
             var ids = (r["AttachmentIds"] as JArray)?.Select(t => (string)t).ToList() ?? new List<string>();
-            for (int i = 0; i < files.Count && i < ids.Count; i++) files[i].Id = ids[i];
+            for (int i = 0; i < all.Count && i < ids.Count; i++) all[i].Id = ids[i];
+        }
+
+        /// <summary>ItemClass and the set properties.</summary>
+        JObject ToJson()
+        {
+            var item = new JObject { ["ItemClass"] = ItemClass };
+            foreach (var kv in values.Where(kv => kv.Value != null)) item[kv.Key] = JToken.FromObject(kv.Value, Json.Serializer);
+            return item;
         }
 
         protected T Get<T>([CallerMemberName] string name = null)
@@ -81,6 +93,7 @@ namespace Microsoft.Exchange.WebServices.Data
             var cls = (string)found["ItemClass"] ?? "";
             var item = cls.StartsWith("IPM.Appointment", StringComparison.OrdinalIgnoreCase) ? new Appointment(service)
                 : cls.StartsWith("IPM.Task", StringComparison.OrdinalIgnoreCase) ? new Task(service)
+                : cls.StartsWith("IPM.Note", StringComparison.OrdinalIgnoreCase) ? new EmailMessage(service)
                 : new Item(service);
             item.Fill(found);
             return item;
@@ -94,7 +107,12 @@ namespace Microsoft.Exchange.WebServices.Data
             if (!(data["Attachments"] is JArray list)) return;
             attachments = new AttachmentCollection(this);
             foreach (var a in list.OfType<JObject>())
-                attachments.Add(new FileAttachment(this) { Id = (string)a["Id"], Name = (string)a["Name"], ContentType = (string)a["ContentType"] });
+            {
+                var att = (string)a["Kind"] == "Item" ? new ItemAttachment(this) : (Attachment)new FileAttachment(this);
+                att.Id = (string)a["Id"]; att.Name = (string)a["Name"]; att.ContentType = (string)a["ContentType"];
+                att.IsInline = (bool?)a["IsInline"] ?? false; att.ContentId = (string)a["ContentId"];
+                attachments.Add(att);
+            }
         }
     }
 }

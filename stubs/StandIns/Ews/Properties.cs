@@ -1,4 +1,5 @@
-// Stand-in for the EWS managed API: the complex property values of an item (body, string lists, attendees).
+// Stand-in for the EWS managed API: the complex property values of an item (body, MIME content, string lists,
+// attendees).
 using System.Collections.Generic;
 
 namespace Microsoft.Exchange.WebServices.Data
@@ -11,6 +12,14 @@ namespace Microsoft.Exchange.WebServices.Data
         public BodyType BodyType { get; set; }
         public string Text { get; set; }
         public override string ToString() => Text;
+    }
+
+    /// <summary>The item as MIME (for a mail, its EML bytes).</summary>
+    public class MimeContent
+    {
+        public MimeContent(string characterSet, byte[] content) { CharacterSet = characterSet; Content = content; }
+        public string CharacterSet { get; set; }
+        public byte[] Content { get; set; }
     }
 
     public class StringList : List<string>

@@ -13,6 +13,7 @@ namespace Microsoft.Exchange.WebServices.Data
     public static class ItemSchema
     {
         public static readonly PropertyDefinitionBase Subject = new PropertyDefinitionBase("Subject");
+        public static readonly PropertyDefinitionBase MimeContent = new PropertyDefinitionBase("MimeContent");
     }
 
     /// <summary>What to load. The wire protocol has no field for it: FindItems answers Id, Subject and ItemClass,
