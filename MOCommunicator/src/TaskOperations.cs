@@ -16,7 +16,7 @@ namespace MOCommunicator
         /// into the fallback, which defaults to default(T). Any other exception still propagates to
         /// the caller.
         /// </summary>
-        internal static T cc<T>(Func<T> getter, T fallback = default)
+        internal static T SafeGetProperty<T>(Func<T> getter, T fallback = default)
         {
             try
             {
@@ -34,7 +34,7 @@ namespace MOCommunicator
         /// itself is dropped, and 2024-05-01 is kept. Dates that fail are simply not copied to the
         /// new task.
         /// </summary>
-        internal static bool cd(DateTime dt)
+        internal static bool IsValidExchangeDate(DateTime dt)
         {
             return dt != DateTime.MinValue && dt != DateTime.MaxValue && dt > new DateTime(1970, 1, 1) && dt < new DateTime(4500, 1, 1);
         }
@@ -48,15 +48,13 @@ namespace MOCommunicator
                 if (taskFolders == null) return new List<MailFolder>();
                 // Every entry is tagged IPF.Task. The caller's folderId is recorded as the parent
                 // of every entry.
-                var list = taskFolders.Select(f => new MailFolder
+                return taskFolders.Select(f => new MailFolder
                 {
                     Id = f.Id,
                     DisplayName = f.DisplayName,
                     ParentId = folderId,
                     FolderType = "IPF.Task"
                 }).ToList();
-
-                return list;
             }
             catch (Exception ex)
             {
@@ -473,66 +471,66 @@ namespace MOCommunicator
                 var newTask = new Microsoft.Exchange.WebServices.Data.Task(_service);
 
                 // Core
-                newTask.Subject = cc(() => sourceTask.Subject, "No Subject");
-                newTask.Body = cc(() => sourceTask.Body, new MessageBody(string.Empty));
-                newTask.Importance = cc(() => sourceTask.Importance, Importance.Normal);
-                newTask.Sensitivity = cc(() => sourceTask.Sensitivity, Sensitivity.Normal);
+                newTask.Subject = SafeGetProperty(() => sourceTask.Subject, "No Subject");
+                newTask.Body = SafeGetProperty(() => sourceTask.Body, new MessageBody(string.Empty));
+                newTask.Importance = SafeGetProperty(() => sourceTask.Importance, Importance.Normal);
+                newTask.Sensitivity = SafeGetProperty(() => sourceTask.Sensitivity, Sensitivity.Normal);
 
-                DateTime? startDate = cc(() => sourceTask.StartDate);
-                if (startDate.HasValue && cd(startDate.Value)) newTask.StartDate = startDate.Value;
+                DateTime? startDate = SafeGetProperty(() => sourceTask.StartDate);
+                if (startDate.HasValue && IsValidExchangeDate(startDate.Value)) newTask.StartDate = startDate.Value;
 
-                DateTime? dueDate = cc(() => sourceTask.DueDate);
-                if (dueDate.HasValue && cd(dueDate.Value)) newTask.DueDate = dueDate.Value;
+                DateTime? dueDate = SafeGetProperty(() => sourceTask.DueDate);
+                if (dueDate.HasValue && IsValidExchangeDate(dueDate.Value)) newTask.DueDate = dueDate.Value;
 
-                TaskStatus status = cc(() => sourceTask.Status, TaskStatus.NotStarted);
+                TaskStatus status = SafeGetProperty(() => sourceTask.Status, TaskStatus.NotStarted);
                 newTask.Status = status;
                 // A completed task is forced to 100 percent, and its CompleteDate is copied only
-                // when it passes cd. For any other status, the source percentage is copied only
+                // when it passes IsValidExchangeDate. For any other status, the source percentage is copied only
                 // when it lies within 0 to 100, and otherwise the new task keeps its default.
                 if (status == TaskStatus.Completed)
                 {
                     newTask.PercentComplete = 100;
-                    DateTime? completeDate = cc(() => sourceTask.CompleteDate);
-                    if (completeDate.HasValue && cd(completeDate.Value)) newTask.CompleteDate = completeDate.Value;
+                    DateTime? completeDate = SafeGetProperty(() => sourceTask.CompleteDate);
+                    if (completeDate.HasValue && IsValidExchangeDate(completeDate.Value)) newTask.CompleteDate = completeDate.Value;
                 }
                 else
                 {
-                    double pc = cc(() => sourceTask.PercentComplete, 0d);
-                    if (pc >= 0 && pc <= 100) newTask.PercentComplete = pc;
+                    double percentComplete = SafeGetProperty(() => sourceTask.PercentComplete, 0d);
+                    if (percentComplete >= 0 && percentComplete <= 100) newTask.PercentComplete = percentComplete;
                 }
 
                 // Reminder
-                bool isReminder = cc(() => sourceTask.IsReminderSet, false);
+                bool isReminder = SafeGetProperty(() => sourceTask.IsReminderSet, false);
                 // The reminder time is copied only when the source has a reminder set and the time
-                // passes cd. If the flag is on but the time is invalid, the new task gets the flag
+                // passes IsValidExchangeDate. If the flag is on but the time is invalid, the new task gets the flag
                 // without the source's time.
                 if (isReminder)
                 {
                     newTask.IsReminderSet = true;
-                    var reminderBy = cc(() => sourceTask.ReminderDueBy, DateTime.MinValue);
-                    if (cd(reminderBy)) newTask.ReminderDueBy = reminderBy;
+                    var reminderBy = SafeGetProperty(() => sourceTask.ReminderDueBy, DateTime.MinValue);
+                    if (IsValidExchangeDate(reminderBy)) newTask.ReminderDueBy = reminderBy;
                 }
 
                 // Recurrence
-                var recurrence = cc(() => sourceTask.Recurrence);
+                var recurrence = SafeGetProperty(() => sourceTask.Recurrence);
                 if (recurrence != null)
                     newTask.Recurrence = recurrence;
 
                 // Milage & Billing
-                var mileage = cc(() => sourceTask.Mileage);
+                var mileage = SafeGetProperty(() => sourceTask.Mileage);
                 if (!string.IsNullOrWhiteSpace(mileage))
                     newTask.Mileage = mileage;
 
-                var billing = cc(() => sourceTask.BillingInformation);
+                var billing = SafeGetProperty(() => sourceTask.BillingInformation);
                 if (!string.IsNullOrWhiteSpace(billing))
                     newTask.BillingInformation = billing;
 
-                var actualWork = cc(() => sourceTask.ActualWork);
+                var actualWork = SafeGetProperty(() => sourceTask.ActualWork);
                 if (actualWork.HasValue && actualWork.Value > 0)
                     newTask.ActualWork = actualWork.Value;
 
                 // Companies
-                var companies = cc(() => sourceTask.Companies);
+                var companies = SafeGetProperty(() => sourceTask.Companies);
                 if (companies != null)
                 {
                     foreach (var c in companies)
@@ -543,7 +541,7 @@ namespace MOCommunicator
                 }
 
                 // Contacts
-                var contacts = cc(() => sourceTask.Contacts);
+                var contacts = SafeGetProperty(() => sourceTask.Contacts);
                 if (contacts != null)
                 {
                     foreach (var c in contacts)
@@ -554,7 +552,7 @@ namespace MOCommunicator
                 }
 
                 // Categories
-                var categories = cc(() => sourceTask.Categories);
+                var categories = SafeGetProperty(() => sourceTask.Categories);
                 if (categories != null)
                 {
                     foreach (var cat in categories)
@@ -565,7 +563,7 @@ namespace MOCommunicator
                 }
 
                 // Attachments
-                var attachments = cc(() => sourceTask.Attachments);
+                var attachments = SafeGetProperty(() => sourceTask.Attachments);
                 if (attachments != null)
                 {
                     // Load fetches each attachment's content from the source mailbox before it is
