@@ -27,14 +27,13 @@ namespace MOCommunicator
                 // holds the reason, so an empty list is returned without touching it.
                 var eventFolders = GetCalendarFolders(userId, folderId, ref error);
                 if (eventFolders == null) return new List<MailFolder>();
-                var result = eventFolders.Select(f => new MailFolder
+                return eventFolders.Select(f => new MailFolder
                 {
                     Id = f.Id,
                     DisplayName = f.DisplayName,
                     ParentId = folderId,
                     FolderType = "IPF.Appointment"
                 }).ToList();
-                return result;
             }
             catch (Exception ex)
             {
@@ -398,13 +397,13 @@ namespace MOCommunicator
                 newAppointment.Location = SafeGetProperty(() => sourceAppointment.Location, string.Empty);
 
                 // --- Start / End ---
-                var pSt = SafeGetProperty(() => sourceAppointment.Start, DateTime.MinValue);
+                var start = SafeGetProperty(() => sourceAppointment.Start, DateTime.MinValue);
                 // Start and End are set only when they pass IsValidExchangeDate; otherwise they
                 // stay unset on the new appointment.
-                if (IsValidExchangeDate(pSt)) newAppointment.Start = pSt;
+                if (IsValidExchangeDate(start)) newAppointment.Start = start;
 
-                var pEd = SafeGetProperty(() => sourceAppointment.End, DateTime.MinValue);
-                if (IsValidExchangeDate(pEd)) newAppointment.End = pEd;
+                var end = SafeGetProperty(() => sourceAppointment.End, DateTime.MinValue);
+                if (IsValidExchangeDate(end)) newAppointment.End = end;
 
                 // --- Reminder ---
                 if (SafeGetProperty(() => sourceAppointment.IsReminderSet, false))
@@ -420,21 +419,21 @@ namespace MOCommunicator
                 newAppointment.LegacyFreeBusyStatus = SafeGetProperty(() => sourceAppointment.LegacyFreeBusyStatus, LegacyFreeBusyStatus.Busy);
 
                 // --- Time Zones (Orijinal etkinliğin korunması için) ---
-                var pStTz = SafeGetProperty(() => sourceAppointment.StartTimeZone, (TimeZoneInfo)null);
-                if (pStTz != null) newAppointment.StartTimeZone = pStTz;
+                var startTimeZone = SafeGetProperty(() => sourceAppointment.StartTimeZone, (TimeZoneInfo)null);
+                if (startTimeZone != null) newAppointment.StartTimeZone = startTimeZone;
 
-                var pEdTz = SafeGetProperty(() => sourceAppointment.EndTimeZone, (TimeZoneInfo)null);
-                if (pEdTz != null) newAppointment.EndTimeZone = pEdTz;
+                var endTimeZone = SafeGetProperty(() => sourceAppointment.EndTimeZone, (TimeZoneInfo)null);
+                if (endTimeZone != null) newAppointment.EndTimeZone = endTimeZone;
 
                 // --- Recurrence ---
-                var pRec = SafeGetProperty(() => sourceAppointment.Recurrence, (Recurrence)null);
-                if (pRec != null) newAppointment.Recurrence = pRec;
+                var recurrence = SafeGetProperty(() => sourceAppointment.Recurrence, (Recurrence)null);
+                if (recurrence != null) newAppointment.Recurrence = recurrence;
 
                 // --- Required Attendees ---
-                var pRa = SafeGetProperty(() => sourceAppointment.RequiredAttendees, (AttendeeCollection)null);
-                if (pRa != null)
+                var requiredAttendees = SafeGetProperty(() => sourceAppointment.RequiredAttendees, (AttendeeCollection)null);
+                if (requiredAttendees != null)
                 {
-                    foreach (var att in pRa)
+                    foreach (var att in requiredAttendees)
                     {
                         try { newAppointment.RequiredAttendees.Add(att); }
                         catch (Exception ex) { m_objLogger?.WriteLog("CreateAppointmentInTarget: Failed adding required attendee. Error=" + ex.Message); }
@@ -442,10 +441,10 @@ namespace MOCommunicator
                 }
 
                 // --- Optional Attendees ---
-                var pOa = SafeGetProperty(() => sourceAppointment.OptionalAttendees, (AttendeeCollection)null);
-                if (pOa != null)
+                var optionalAttendees = SafeGetProperty(() => sourceAppointment.OptionalAttendees, (AttendeeCollection)null);
+                if (optionalAttendees != null)
                 {
-                    foreach (var att in pOa)
+                    foreach (var att in optionalAttendees)
                     {
                         try { newAppointment.OptionalAttendees.Add(att); }
                         catch (Exception ex) { m_objLogger?.WriteLog("CreateAppointmentInTarget: Failed adding optional attendee. Error=" + ex.Message); }
@@ -453,10 +452,10 @@ namespace MOCommunicator
                 }
 
                 // --- Categories ---
-                var pCat = SafeGetProperty(() => sourceAppointment.Categories, (StringList)null);
-                if (pCat != null)
+                var categories = SafeGetProperty(() => sourceAppointment.Categories, (StringList)null);
+                if (categories != null)
                 {
-                    foreach (var cat in pCat)
+                    foreach (var cat in categories)
                     {
                         try { if (!string.IsNullOrWhiteSpace(cat)) newAppointment.Categories.Add(cat); }
                         catch (Exception ex) { m_objLogger?.WriteLog($"CreateAppointmentInTarget: Failed adding category '{cat}'. Error=" + ex.Message); }
@@ -464,8 +463,8 @@ namespace MOCommunicator
                 }
 
                 // --- Attachments (Inline inclusive) ---
-                var pAtt = SafeGetProperty(() => sourceAppointment.Attachments, (AttachmentCollection)null);
-                if (pAtt != null)
+                var attachments = SafeGetProperty(() => sourceAppointment.Attachments, (AttachmentCollection)null);
+                if (attachments != null)
                 {
                     // Attachments whose content wasn't loaded are fetched by server id first; ones
                     // with no id can't be fetched and are skipped.
