@@ -433,29 +433,29 @@ namespace MOCommunicator
                 }
                 if (mapi.Attendees?.AppointmentRecipients != null)
                 {
-                    foreach (MapiRecipient attendee in mapi.Attendees.AppointmentRecipients)
+                    foreach (MapiRecipient recipient in mapi.Attendees.AppointmentRecipients)
                     {
                         try
                         {
                             // Recipients without an email address are skipped, because an EWS
                             // Attendee needs an address.
-                            if (string.IsNullOrWhiteSpace(attendee.EmailAddress)) continue;
-                            var recipient = new Attendee(attendee.EmailAddress) { Name = attendee.DisplayName };
+                            if (string.IsNullOrWhiteSpace(recipient.EmailAddress)) continue;
+                            var attendee = new Attendee(recipient.EmailAddress) { Name = recipient.DisplayName };
                             // Only MAPI_TO and MAPI_CC recipients are added. Any other recipient
                             // type, such as BCC, is silently ignored.
-                            switch (attendee.RecipientType)
+                            switch (recipient.RecipientType)
                             {
                                 case MapiRecipientType.MAPI_TO:
-                                    appt.RequiredAttendees.Add(recipient);
+                                    appt.RequiredAttendees.Add(attendee);
                                     break;
                                 case MapiRecipientType.MAPI_CC:
-                                    appt.OptionalAttendees.Add(recipient);
+                                    appt.OptionalAttendees.Add(attendee);
                                     break;
                             }
                         }
                         catch (Exception ex)
                         {
-                            logger?.WriteLog($"ConvertToEwsAppointment: Failed adding recipient '{attendee.DisplayName}': {ex.Message}");
+                            logger?.WriteLog($"ConvertToEwsAppointment: Failed adding recipient '{recipient.DisplayName}': {ex.Message}");
                         }
                     }
                 }
@@ -490,7 +490,7 @@ namespace MOCommunicator
                             // payload is skipped without falling back to BinaryData.
                             if (attachment.ObjectData != null)
                             {
-                                byte[]? bytes = ((MapiProperty)attachment.ObjectData).Data;
+                                byte[]? bytes = attachment.ObjectData.Data;
                                 if (bytes != null && bytes.Length > 0)
                                 {
                                     // The file name uses LongFileName, then FileName, then
