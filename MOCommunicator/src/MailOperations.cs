@@ -61,8 +61,7 @@ namespace MOCommunicator
                 using (var ms = new MemoryStream(mimeBytes))
                 {
                     var mailMessage = Aspose.Email.MailMessage.Load(ms);
-                    var mapiMessage = Aspose.Email.Mapi.MapiMessage.FromMailMessage(mailMessage);
-                    return mapiMessage;
+                    return Aspose.Email.Mapi.MapiMessage.FromMailMessage(mailMessage);
                 }
             }
             catch (Exception mapiEx)
@@ -709,7 +708,7 @@ namespace MOCommunicator
             {
                 m_objLogger?.WriteLog("[INFO] GetMimeContent started. userId=" + UserId + ", messageId=" + MessageId, "GetMimeContent");
                 string endpoint = ServiceUrls.Graph + "/v1.0/users/" + UserId + "/messages/" + MessageId + "/$value";
-                var clientHttpUri = new RestClient(endpoint);
+                var client = new RestClient(endpoint);
                 string lamdaError = string.Empty;
                 RestResponse objResponse = RetryHelper.ExecuteWithRetry(() =>
                 {
@@ -723,7 +722,7 @@ namespace MOCommunicator
                     request.AddHeader("Authorization", $"Bearer {token}");
                     request.AddHeader("Accept", "message/rfc822");
                     m_objLogger?.WriteLog("[INFO] Sending request to fetch MIME content.", "GetMimeContent");
-                    return clientHttpUri.Execute(request);
+                    return client.Execute(request);
                 }, ref error, m_objLogger, m_ctrl);
 
                 if (!string.IsNullOrEmpty(lamdaError))
@@ -936,7 +935,7 @@ namespace MOCommunicator
                         "GetMailFolders");
 
                     string lamdaError = string.Empty;
-                    RestResponse good = RetryHelper.ExecuteWithRetry(() =>
+                    RestResponse response = RetryHelper.ExecuteWithRetry(() =>
                     {
                         string jwt = m_objTokenHandler.GetToken(ref lamdaError);
                         if (!string.IsNullOrEmpty(lamdaError))
@@ -956,26 +955,26 @@ namespace MOCommunicator
                         m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + userId + ", Error=" + lamdaError, "GetMailFolders");
                     }
 
-                    if (!good.IsSuccessful)
+                    if (!response.IsSuccessful)
                     {
-                        error = good.Content;
+                        error = response.Content;
                         m_objLogger?.WriteLog(
                             string.Format(
                                 "[ERROR] GetMailFolders API failed. Status={0}, Error={1}",
-                                good.StatusCode,
-                                good.Content),
+                                response.StatusCode,
+                                response.Content),
                             "GetMailFolders");
                         return mailFolders;
                     }
 
-                    var messageList = JsonConvert.DeserializeObject<GraphMailFolderResponse>(good.Content);
+                    var result = JsonConvert.DeserializeObject<GraphMailFolderResponse>(response.Content);
 
-                    if (messageList?.value != null && messageList.value.Count > 0)
+                    if (result?.value != null && result.value.Count > 0)
                     {
-                        mailFolders.AddRange(messageList.value);
+                        mailFolders.AddRange(result.value);
                         m_objLogger?.WriteLog(
                             string.Format("[INFO] Fetched {0} folders. Total={1}",
-                                messageList.value.Count,
+                                result.value.Count,
                                 mailFolders.Count),
                             "GetMailFolders");
                     }
@@ -987,7 +986,7 @@ namespace MOCommunicator
                     }
 
                     // A null or unparseable response yields a null next link, which ends the loop.
-                    url = messageList?.NextLink;
+                    url = result?.NextLink;
 
                     if (!string.IsNullOrEmpty(url))
                         m_objLogger?.WriteLog(
