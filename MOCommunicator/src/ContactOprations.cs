@@ -372,7 +372,7 @@ namespace MOCommunicator
             {
 
                 m_objLogger?.WriteLog("[INFO] UploadContact started. userId=" + userId + ", folderId=" + folderId);
-                // 2. Validation
+                // Validation
                 if (contact == null)
                 {
                     error = "Contact is null.";
@@ -387,8 +387,8 @@ namespace MOCommunicator
                     return null;
                 }
 
-                // 3. Clear server-assigned fields, drop empty collections and duplicate phones,
-                //    then rebuild contact.personalNotes as plain text.
+                // Clear server-assigned fields, drop empty collections and duplicate phones,
+                // then rebuild contact.personalNotes as plain text.
                 contact.Id = null;
                 contact.ODataEtag = null;
                 contact.changeKey = null;
@@ -441,7 +441,7 @@ namespace MOCommunicator
                 // field should not carry.
                 contact.personalNotes = ContactTextHelper.StripToPlainText(contact.personalNotes);
 
-                // 4. Serialize contact to JSON
+                // Serialize contact to JSON
                 string jsonBody = System.Text.Json.JsonSerializer.Serialize(contact, new JsonSerializerOptions
                 {
                     WriteIndented = true,
@@ -455,7 +455,7 @@ namespace MOCommunicator
                 // upload.
                 m_objLogger?.WriteLog("[DEBUG] JSON body:\n" + jsonBody);
 
-                // 5. Build endpoint
+                // Build endpoint
                 string url = string.IsNullOrWhiteSpace(folderId)
                     ? $"/users/{userId}/contacts"
                     : $"/users/{userId}/contactFolders/{folderId}/contacts";
@@ -501,7 +501,7 @@ namespace MOCommunicator
                     return null;
                 }
 
-                // 6. Deserialize response
+                // Deserialize response
                 var contactResponse = JsonConvert.DeserializeObject<Contact>(response.Content);
 
                 // A success status without an id in the body is still treated as failure, but
@@ -690,9 +690,7 @@ namespace MOCommunicator
         /// </summary>
         public string CreateFolder(string displayName, string parentFolderId, string userId, ref string error)
         {
-            var download = CreateContactFolder(ref error, userId, displayName, parentFolderId);
-            if(download == null) return null;
-            return download.ToString();
+            return CreateContactFolder(ref error, userId, displayName, parentFolderId);
         }
         public List<MailFolder> GetFolders(ref string error, string userId, string folderId = null)
         {
