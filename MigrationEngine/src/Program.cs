@@ -59,7 +59,7 @@ namespace MigrationEngine
             }
         }
 
-        // ── Step 1: Load & validate job ──────────────────────────────────
+        // ── Load & validate job ──────────────────────────────────
         static Job LoadAndValidateJob(
             string[] args,
             XmlSessionService sessionService,
@@ -116,7 +116,7 @@ namespace MigrationEngine
             return job;
         }
 
-        // ── Step 2: Run migration ────────────────────────────────────────
+        // ── Run migration ────────────────────────────────────────
         static void RunMigration(
             Job job,
             XmlSessionService sessionService,
@@ -125,7 +125,7 @@ namespace MigrationEngine
         {
                 //
                 // ─────────────────────────────────────────
-                // STEP 1 — Guard — no mappings
+                // Guard — no mappings
                 // ─────────────────────────────────────────
                 //
             try
@@ -141,14 +141,14 @@ namespace MigrationEngine
 
                     //
                     // ─────────────────────────────────────────
-                    // STEP 2 — Initialize job state
+                    // Initialize job state
                     // ─────────────────────────────────────────
                     //
                     InitializeJobState(job);
 
                     //
                     // ─────────────────────────────────────────
-                    // STEP 3 — Infrastructure
+                    // Infrastructure
                     // ─────────────────────────────────────────
                     //
                     var ctrl = new ProcessComPst2O365JobMethod.ExecutionController(null,job.Id);
@@ -167,20 +167,16 @@ namespace MigrationEngine
 
                     //
                     // ─────────────────────────────────────────
-                    // STEP 4 — Loop over all user mappings
+                    // Loop over all user mappings
                     // ─────────────────────────────────────────
                     //
-                    MigrationStatus finalStatus;
-                    List<string> errors;
-                    
-
-                    finalStatus = ProcessMappings(job, ctrl, tokenHandler,
+                    var finalStatus = ProcessMappings(job, ctrl, tokenHandler,
                                                   logger, progressWriter, mappingWriter,
-                                                  out errors);
+                                                  out var errors);
 
                     //
                     // ─────────────────────────────────────────
-                    // STEP 5 — Finalize job state
+                    // Finalize job state
                     // ─────────────────────────────────────────
                     //
                     FinalizeJobState(job, ctrl, finalStatus, errors,
